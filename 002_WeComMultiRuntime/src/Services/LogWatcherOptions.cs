@@ -1,0 +1,13 @@
+using WeComMulti.Runtime.Abstractions;
+using WeComMulti.Runtime.Models;
+
+namespace WeComMulti.Runtime.Services;
+
+public sealed class LogWatcherOptions
+{
+    public bool Enabled { get; set; }
+    public List<string> LogPaths { get; set; } = new();
+    public List<string> ErrorPatterns { get; set; } = new();
+    public int PollSeconds { get; set; } = 6;
+    public int BurstThreshold { get; set; } = 3;
+}
