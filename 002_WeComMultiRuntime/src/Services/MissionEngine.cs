@@ -166,14 +166,14 @@ public sealed class MissionEngine : IMissionEngine
                 var verified = await _verify.VerifyAsync(step.Verify, ct);
                 if (!verified.ok)
                 {
-                    await FailVerifyOrActAsync(mission, step, verified.message, ct);
+                    await FailVerifyOrActAsync(mission, step, verified.detail, ct);
                     if (mission.State is MissionState.RollingBack or MissionState.Escalated)
                         return mission;
                     continue; // replan inserted; indices re-fetch current step
                 }
 
                 step.Status = "done";
-                step.Message = verified.message;
+                step.Message = act.message;
                 mission.StepIndex++;
                 mission.UpdatedAt = DateTimeOffset.Now;
             }
@@ -410,7 +410,7 @@ public sealed class MissionEngine : IMissionEngine
         return (true, $"已启动 {started} 个进程（无 Mutex 关锁，建议在 WPF 注入 WeComLauncher）");
     }
 
-    private static async Task<(int code, string output)> RunShellAsync(string command, CancellationToken ct)
+    internal static async Task<(int code, string output)> RunShellAsync(string command, CancellationToken ct)
     {
         var psi = new ProcessStartInfo
         {

@@ -78,7 +78,7 @@ public sealed class LoggingChatBridge : IChatBridge
 
 public sealed class LocalSiteAgent : ISiteAgent
 {
-    public async Task<(bool Ok, string Message)> EditFileAsync(string path, string contentOrPatch, CancellationToken ct)
+    public async Task<(bool ok, string detail)> EditFileAsync(string path, string contentOrPatch, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(path)) return (false, "path 为空");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
@@ -90,7 +90,7 @@ public sealed class LocalSiteAgent : ISiteAgent
 public sealed class StubDbAgent : IDbAgent
 {
     public Task EnsureSchemaCachedAsync(CancellationToken ct) => Task.CompletedTask;
-    public Task<(bool Ok, string Message)> ExecSqlAsync(string sql, bool dryRun, CancellationToken ct)
+    public Task<(bool ok, string detail)> ExecSqlAsync(string sql, bool dryRun, CancellationToken ct)
         => dryRun ? Task.FromResult<(bool, string)>((true, "dry-run (stub, 未接库): " + sql))
         : Task.FromResult<(bool, string)>((false, "未配置真实数据库（StubDbAgent）。请设置 WECOM_AI_DB_DSN 或 App/Host 的 connectionString。"));
 }

@@ -50,7 +50,7 @@ public sealed class SqlDbAgent : WeComMulti.Runtime.Abstractions.IDbAgent
         _log?.Invoke("DB schema cached, length=" + _schemaCache.Length);
     }
 
-    public async Task<(bool Ok, string Output)> ExecSqlAsync(string sql, bool dryRun, CancellationToken ct)
+    public async Task<(bool ok, string detail)> ExecSqlAsync(string sql, bool dryRun, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(sql))
             return (false, "SQL 为空");
