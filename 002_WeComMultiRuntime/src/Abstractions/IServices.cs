@@ -126,7 +126,7 @@ public interface ITelemetryBus
 public interface IProactiveWatcher
 {
     Task StartAsync(CancellationToken ct);
-    Task StopAsync(CancellationToken ct);
+    Task StopAsync(CancellationToken ct = default);
 }
 
 public interface IPluginRunner
