@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
 using WeComMulti.Runtime;
 using WeComMulti.Runtime.Models;
@@ -79,10 +78,7 @@ public sealed class MissionEngineTests : IDisposable
     [Fact]
     public async Task Http_ProbesALoopbackListener()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Loopback.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

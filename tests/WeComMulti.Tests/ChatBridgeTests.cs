@@ -1,0 +1,91 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using WeComMulti.Runtime;
+using WeComMulti.Runtime.Chat;
+using WeComMulti.Runtime.Models;
+using WeComMulti.Runtime.Services;
+using WeComMulti.Stubs;
+
+namespace WeComMulti.Tests;
+
+public sealed class ChatBridgeTests : IDisposable
+{
+    private readonly StandInServer _server = new(Loopback.FreePort(), "embed-token");
+    private readonly string _dir = Directory.CreateTempSubdirectory("wcm-chat-").FullName;
+    private readonly ConcurrentQueue<string> _log = new();
+
+    public ChatBridgeTests() => _server.Start();
+
+    private AltanixChatBridge Bridge(string token) => new(new AltanixOptions
+    {
+        ApiBase = _server.BaseUrl, Slug = "demo", EmbedToken = token, VisitorId = "wecom_owner_test", VisitorName = "WeComMulti"
+    }, _log.Enqueue);
+
+    private RuntimeBootstrap Runtime(AltanixChatBridge bridge) =>
+        new RuntimeBootstrap { DataDir = _dir, Log = _log.Enqueue, ChatBridge = bridge }.Build();
+
+    [Fact]
+    public async Task OwnerMessage_BecomesAMission_WhoseProgressAndAnswerComeBack_AndUnknownPauseIsAnswered()
+    {
+        var bridge = Bridge("embed-token");
+        var runtime = Runtime(bridge);
+        var loop = new ChatCommandLoop(bridge, runtime.Missions, _log.Enqueue, runtime.Plugins, runtime.PluginRunner);
+        loop.Start(TimeSpan.FromMilliseconds(200));
+
+        using var owner = new HttpClient();
+        owner.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "embed-token");
+        var sessions = $"{_server.BaseUrl}/api/embed/demo/sessions";
+        var opened = await owner.PostAsJsonAsync(sessions, new { visitorId = "wecom_owner_test" });
+        var messages = $"{sessions}/{(await opened.Content.ReadFromJsonAsync<JsonObject>())!["sessionId"]}/messages";
+        await owner.PostAsJsonAsync(messages, new { role = "owner", text = "/pause nope" });
+        await owner.PostAsJsonAsync(messages, new { role = "owner", text = "整理项目说明" });
+
+        var texts = new List<string>();
+        for (var i = 0; i < 50 && !texts.Any(t => t.Contains("结束: Completed")); i++)
+        {
+            await Task.Delay(200);
+            var read = await owner.GetFromJsonAsync<JsonObject>(messages + "?after=0");
+            texts = read!["messages"]!.AsArray().Where(m => (string)m!["role"]! == "visitor").Select(m => (string)m!["text"]!).ToList();
+        }
+        loop.Stop();
+
+        Assert.Contains("未找到任务 nope", texts);
+        Assert.Contains(texts, t => t.EndsWith("理解意图与记忆检索"));
+        Assert.Contains(texts, t => t.StartsWith("任务 ") && t.EndsWith("结束: Completed"));
+    }
+
+    [Fact]
+    public async Task ChatOutage_IsLogged_AndDoesNotFailTheMission()
+    {
+        var runtime = Runtime(Bridge("wrong-token"));
+
+        var m = await runtime.Missions.RunAsync(await runtime.Missions.CreateFromIntentAsync("test", "整理项目说明"), CancellationToken.None);
+
+        Assert.Equal(MissionState.Completed, m.State);
+        Assert.Contains(_log, l => l.Contains("聊天桥 HTTP 401"));
+    }
+
+    [Fact]
+    public async Task LlmPlanner_PlansThroughTheEndpoint_AndFallsBackToTheRulesWhenItFails()
+    {
+        const string intent = "检查 http://127.0.0.1:9/health 是否正常";
+        var llm = new LlmIntentPlanner(new LlmPlannerOptions { Enabled = true, ApiKey = "key", Endpoint = _server.BaseUrl + "/v1/chat/completions" });
+        var broken = new LlmIntentPlanner(new LlmPlannerOptions { Enabled = true, ApiKey = "key", Endpoint = _server.BaseUrl + "/v1/missing" }, log: _log.Enqueue);
+
+        var planned = await llm.PlanAsync("test", intent, CancellationToken.None);
+        var fallback = await broken.PlanAsync("test", intent, CancellationToken.None);
+
+        Assert.Equal([StepAction.Analyze, StepAction.HttpSmoke], planned.Steps.Select(s => s.Action));
+        Assert.Equal("http://127.0.0.1:9/health", planned.Steps[1].Verify.HttpGet);
+        Assert.Equal([StepAction.Analyze, StepAction.IndexRefresh], fallback.Steps.Select(s => s.Action));
+        Assert.Contains(_log, l => l.Contains("LLM 规划失败，回退规则"));
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+}
