@@ -12,7 +12,7 @@ namespace WeComMulti.Tests;
 
 public sealed class ChatBridgeTests : IDisposable
 {
-    private readonly StandInServer _server = new(Loopback.FreePort(), "embed-token");
+    private readonly StandInServer _server = new(TestSupport.FreePort(), "embed-token");
     private readonly string _dir = Directory.CreateTempSubdirectory("wcm-chat-").FullName;
     private readonly ConcurrentQueue<string> _log = new();
 

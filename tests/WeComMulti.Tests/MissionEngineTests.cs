@@ -1,4 +1,3 @@
-using System.Net;
 using Microsoft.Data.Sqlite;
 using WeComMulti.Runtime;
 using WeComMulti.Runtime.Models;
@@ -78,23 +77,11 @@ public sealed class MissionEngineTests : IDisposable
     [Fact]
     public async Task Http_ProbesALoopbackListener()
     {
-        var port = Loopback.FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                ctx.Response.StatusCode = ctx.Request.Url!.AbsolutePath == "/fail" ? 500 : 200;
-                ctx.Response.Close();
-            }
-        });
+        using var listener = TestSupport.Serve(out var url, path => (path == "/fail" ? 500 : 200, ""));
         var engine = Engine(PrivilegeLevel.P0);
 
-        var ok = await RunAsync(engine, $"/http http://127.0.0.1:{port}/health");
-        var failed = await RunAsync(engine, $"/http http://127.0.0.1:{port}/fail");
+        var ok = await RunAsync(engine, $"/http {url}/health");
+        var failed = await RunAsync(engine, $"/http {url}/fail");
 
         Assert.StartsWith("HTTP 200", ok.Steps.Single(s => s.Id == "h0").Message);
         Assert.Contains(failed.Logs, l => l.Contains("HTTP 500"));
