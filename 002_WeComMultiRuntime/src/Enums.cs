@@ -1,6 +1,6 @@
 namespace WeComMulti.Runtime;
 
-public enum AgentRole { Planner, Coder, Reviewer }
+public enum AgentRole { Planner, Coder, Reviewer, WeCom }
 
 /// <summary>Mission lifecycle states (state machine).</summary>
 public enum MissionState

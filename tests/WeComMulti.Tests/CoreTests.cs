@@ -5,6 +5,7 @@ using WeComMulti.Core.Services;
 
 namespace WeComMulti.Tests;
 
+[Collection("stand-in WeCom instances")]
 public sealed class CoreTests
 {
     [Fact]

@@ -40,10 +40,10 @@ public sealed class AiRuntimeHost : IAsyncDisposable
         _lifetime = new CancellationTokenSource();
         var ct = _lifetime.Token;
 
-        // Parsing ignores case. A missing or unknown level falls back to L0Normal.
+        // Parsing ignores case. A missing or unknown level falls back to P0.
         var level = Enum.TryParse<PrivilegeLevel>(config.PrivilegeLevel, true, out var parsedLevel)
             ? parsedLevel
-            : PrivilegeLevel.L0Normal;
+            : PrivilegeLevel.P0;
 
         // With no configured roots, the executable's directory is indexed.
         var sourceRoots = config.AiSourceRoots.Count > 0
@@ -140,7 +140,7 @@ public sealed class AiRuntimeHost : IAsyncDisposable
         string exePath,
         int count,
         IProgress<LaunchProgress>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Without a runtime, the launcher is called directly and no mission is recorded.
         if (Runtime is null)
@@ -154,7 +154,8 @@ public sealed class AiRuntimeHost : IAsyncDisposable
         // replaces the previous launcher and progress.
         _wecomActuator.Bind(launcher, progress);
         var mission = await Runtime.Missions.CreateFromIntentAsync("wecom", $"启动企微多开 count={count} path={exePath}", ct);
-        // Replaces any planned steps with a single launch step at L0Normal.
+        // Replaces any planned steps with a single launch step at P0, which is not replanned: a
+        // failed launch ends the mission instead of turning into an analysis.
         mission.Steps =
         [
             new MissionStep
@@ -162,7 +163,7 @@ public sealed class AiRuntimeHost : IAsyncDisposable
                 Id = "w1",
                 Role = AgentRole.WeCom,
                 Action = StepAction.WeComLaunch,
-                RequiredLevel = PrivilegeLevel.L0Normal,
+                RequiredLevel = PrivilegeLevel.P0,
                 Inputs =
                 {
                     ["path"] = exePath,
@@ -171,11 +172,12 @@ public sealed class AiRuntimeHost : IAsyncDisposable
                 Verify = new VerifyPlan()
             }
         ];
-        mission.RequiredLevel = PrivilegeLevel.L0Normal;
+        mission.RequiredLevel = PrivilegeLevel.P0;
+        mission.MaxReplan = 0;
         mission = await Runtime.Missions.RunAsync(mission, ct);
-        // On Done, the last step's message or a default is returned. Otherwise it is the last log
+        // On Completed, the last step's message or a default is returned. Otherwise it is the last log
         // line, or the state name when there are no logs.
-        return mission.State == MissionState.Done
+        return mission.State == MissionState.Completed
             ? mission.Steps.LastOrDefault()?.Message ?? "多开完成"
             : mission.Logs.LastOrDefault() ?? mission.State.ToString();
     }
@@ -216,7 +218,7 @@ public sealed class AiRuntimeHost : IAsyncDisposable
             _progress = progress;
         }
 
-        public async Task<(bool ok, string message)> LaunchAsync(string exePath, int count, CancellationToken ct)
+        public async Task<(bool ok, string detail)> LaunchAsync(string exePath, int count, CancellationToken ct)
         {
             if (_launcher is null) return (false, "WeComLauncher 未绑定");
             var result = await _launcher.LaunchAsync(exePath, count, _progress, ct);

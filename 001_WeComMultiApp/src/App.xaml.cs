@@ -1,0 +1,5 @@
+namespace WeComMulti.App;
+
+public partial class App : System.Windows.Application
+{
+}
