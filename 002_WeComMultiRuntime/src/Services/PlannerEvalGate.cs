@@ -5,9 +5,7 @@ namespace WeComMulti.Runtime.Services;
 public sealed class EvalResult
 {
     public bool Passed { get; init; }
-    public int Total { get; init; }
     public List<string> Failures { get; init; } = new();
-    public DateTimeOffset At { get; init; } = DateTimeOffset.Now;
 }
 
 /// <summary>
@@ -42,7 +40,7 @@ public sealed class PlannerEvalGate : IEvalGate
             if (!m.Steps.Select(s => s.Action).SequenceEqual(actions) || m.RequiredLevel != level)
                 failures.Add($"{intent.Split('\n')[0]} => {string.Join(',', m.Steps.Select(s => s.Action))} {m.RequiredLevel}");
         }
-        LastResult = new EvalResult { Passed = failures.Count == 0, Total = Cases.Length, Failures = failures };
+        LastResult = new EvalResult { Passed = failures.Count == 0, Failures = failures };
         return Task.FromResult(LastResult);
     }
 }
