@@ -23,20 +23,22 @@ public sealed class AppTests
     }
 
     [Fact]
-    public async Task LaunchMission_StartsTheStandInInstances_AndAMissingPathEndsInTheEnginesRefusal()
+    public async Task LaunchMission_AMissingPathEndsInTheEnginesRefusal_AndOnceThereTheSamePathStartsTheStandIns()
     {
         await using var host = new AiRuntimeHost();
         host.Start(new AppConfig(), _ => { });
         var launcher = new WeComLauncher(new CompatService());
+        var exe = Path.Combine(Directory.CreateTempSubdirectory("wcm-launch-").FullName, "WXWork.exe");
 
-        var message = await host.RunLaunchMissionAsync(launcher, TestSupport.StandInWeCom, 2, null);
+        var refused = await host.RunLaunchMissionAsync(launcher, exe, 1, null);
+        File.Copy(TestSupport.StandInWeCom, exe);
+        var message = await host.RunLaunchMissionAsync(launcher, exe, 2, null);
         var running = Process.GetProcessesByName("WXWork.exe");
         foreach (var p in running) p.Kill(true);
-        var refused = await host.RunLaunchMissionAsync(launcher, Path.Combine(Path.GetTempPath(), "nowhere", "WXWork.exe"), 1, null);
 
+        Assert.Contains("WeComLaunch 路径无效", refused);
         Assert.Equal("已启动 2 个企业微信。", message);
         Assert.Equal(2, running.Length);
-        Assert.Contains("WeComLaunch 路径无效", refused);
     }
 
     [Fact]

@@ -27,11 +27,12 @@ public sealed class ChatBridgeTests : IDisposable
         new RuntimeBootstrap { DataDir = _dir, Log = _log.Enqueue, ChatBridge = bridge }.Build();
 
     [Fact]
-    public async Task OwnerMessage_BecomesAMission_WhoseProgressAndAnswerComeBack_AndUnknownPauseIsAnswered()
+    public async Task OwnerMessages_BecomeMissionsRunInOrder_AnsweredWithTheirResult_AndARestartRunsNoneAgain()
     {
         var bridge = Bridge("embed-token");
         var runtime = Runtime(bridge);
         var loop = new ChatCommandLoop(bridge, runtime.Missions, _log.Enqueue, runtime.Plugins, runtime.PluginRunner);
+        await bridge.EnsureSessionAsync(CancellationToken.None);
         loop.Start(TimeSpan.FromMilliseconds(200));
 
         using var owner = new HttpClient();
@@ -39,21 +40,37 @@ public sealed class ChatBridgeTests : IDisposable
         var sessions = $"{_server.BaseUrl}/api/embed/demo/sessions";
         var opened = await owner.PostAsJsonAsync(sessions, new { visitorId = "wecom_owner_test" });
         var messages = $"{sessions}/{(await opened.Content.ReadFromJsonAsync<JsonObject>())!["sessionId"]}/messages";
+        async Task<List<string>> AnswersAsync(Func<List<string>, bool> done)
+        {
+            var texts = new List<string>();
+            for (var i = 0; i < 50 && !done(texts); i++)
+            {
+                await Task.Delay(200);
+                var read = await owner.GetFromJsonAsync<JsonObject>(messages + "?after=0");
+                texts = read!["messages"]!.AsArray().Where(m => (string)m!["role"]! == "visitor").Select(m => (string)m!["text"]!).ToList();
+            }
+            return texts;
+        }
         await owner.PostAsJsonAsync(messages, new { role = "owner", text = "/pause nope" });
         await owner.PostAsJsonAsync(messages, new { role = "owner", text = "整理项目说明" });
+        await owner.PostAsJsonAsync(messages, new { role = "owner", text = "整理测试说明" });
 
-        var texts = new List<string>();
-        for (var i = 0; i < 50 && !texts.Any(t => t.Contains("结束: Completed")); i++)
-        {
-            await Task.Delay(200);
-            var read = await owner.GetFromJsonAsync<JsonObject>(messages + "?after=0");
-            texts = read!["messages"]!.AsArray().Where(m => (string)m!["role"]! == "visitor").Select(m => (string)m!["text"]!).ToList();
-        }
+        var texts = await AnswersAsync(t => t.Count(a => a.Contains("结束: Completed")) == 2);
         loop.Stop();
+        var restarted = Bridge("embed-token");
+        var again = new ChatCommandLoop(restarted, runtime.Missions, _log.Enqueue, runtime.Plugins, runtime.PluginRunner);
+        await restarted.EnsureSessionAsync(CancellationToken.None);
+        again.Start(TimeSpan.FromMilliseconds(200));
+        await owner.PostAsJsonAsync(messages, new { role = "owner", text = "/pause later" });
+        var afterRestart = (await AnswersAsync(t => t.Contains("未找到任务 later"))).Skip(texts.Count).ToList();
+        again.Stop();
 
+        var ends = texts.Where(t => t.StartsWith("任务 ")).ToList();
         Assert.Contains("未找到任务 nope", texts);
         Assert.Contains(texts, t => t.EndsWith("理解意图与记忆检索"));
-        Assert.Contains(texts, t => t.StartsWith("任务 ") && t.EndsWith("结束: Completed"));
+        Assert.All(ends, end => Assert.Matches(@"^任务 \w+ 结束: Completed\n索引已刷新$", end));
+        Assert.True(texts.IndexOf(ends[0]) < texts.FindIndex(t => t.Contains(ends[1].Split(' ')[1])), "the second mission started before the first ended");
+        Assert.Equal(["未找到任务 later"], afterRestart);
     }
 
     [Fact]

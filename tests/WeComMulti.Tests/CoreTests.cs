@@ -67,7 +67,7 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public async Task Compat_ComesFromTheUrl_ElseFromTheLocalFile_ElseFromTheDefaults()
+    public async Task Compat_ComesFromTheUrl_ElseFromTheLocalFile_AlsoForAnUnusableUrl_ElseFromTheDefaults()
     {
         var local = Path.Combine(Directory.CreateTempSubdirectory("wcm-compat-").FullName, "compat.json");
         string url;
@@ -77,12 +77,15 @@ public sealed class CoreTests
 
         var fromFile = new CompatService();
         await fromFile.LoadAsync(url + "/compat.json", local);
+        var noScheme = new CompatService();
+        await noScheme.LoadAsync("example.com/compat.json", local);
         File.Delete(local);
         var fromDefaults = new CompatService();
         await fromDefaults.LoadAsync(url + "/compat.json", local);
 
         Assert.Equal(["Url.Mutex"], fromUrl.Data.MutexNames);
         Assert.Equal(["Url.Mutex"], fromFile.Data.MutexNames);
+        Assert.Equal(["Url.Mutex"], noScheme.Data.MutexNames);
         Assert.Equal(["Tencent.WeWork.ExclusiveObject", "Tencent.WeWork.ExclusiveObjectInstance1"], fromDefaults.Data.MutexNames);
     }
 }

@@ -22,7 +22,8 @@ public sealed class CompatService
                 try { File.WriteAllText(localPath, json); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 return;
             }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException) { }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
+                                           or InvalidOperationException or NotSupportedException or UriFormatException) { }
         }
 
         try

@@ -17,7 +17,8 @@ public sealed class AltanixOptions
 
 /// <summary>
 /// Chat bridge over the altanix embed API, authorised by the embed token: one call opens (or reuses)
-/// the session of Slug and VisitorId, one posts into it, one reads the messages after a cursor.
+/// the session of Slug and VisitorId, one posts into it, one reads the messages after a cursor, which
+/// starts after the messages the session already held when it was opened.
 /// A failed call is logged and never thrown, so a chat outage cannot fail a mission.
 /// </summary>
 public sealed class AltanixChatBridge : IChatBridge, IAsyncDisposable
@@ -40,7 +41,14 @@ public sealed class AltanixChatBridge : IChatBridge, IAsyncDisposable
         if (_sessionId is null)
         {
             var reply = await SendAsync(HttpMethod.Post, "", new { visitorId = _opt.VisitorId, visitorName = _opt.VisitorName }, ct);
-            _sessionId ??= reply?["sessionId"]?.GetValue<string>();
+            var id = reply?["sessionId"]?.GetValue<string>();
+            // Messages already in the session are history: reading starts after the newest of them.
+            var history = id is null ? null : await SendAsync(HttpMethod.Get, $"/{id}/messages?after=0", null, ct);
+            if (history is not null)
+            {
+                _cursor = Math.Max(_cursor, history["messages"]!.AsArray().Select(m => m!["id"]!.GetValue<long>()).DefaultIfEmpty().Max());
+                _sessionId ??= id;
+            }
         }
         return _sessionId is not null;
     }

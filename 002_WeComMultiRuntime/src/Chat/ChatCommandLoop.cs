@@ -7,7 +7,8 @@ namespace WeComMulti.Runtime.Chat;
 /// <summary>
 /// Reads the owner's chat messages every interval: /pause, /resume and /rollback &lt;id&gt;, /plugins and
 /// /reload are commands; any other text becomes a mission, run in the background so that a later
-/// /pause can reach it, and answered with its id and final state.
+/// /pause can reach it, and answered with its id, final state and result. Mission runs (new text and
+/// /resume) wait for the one started before them, so they run in the posted order.
 /// </summary>
 public sealed class ChatCommandLoop
 {
@@ -17,6 +18,7 @@ public sealed class ChatCommandLoop
     private readonly PluginImporter _plugins;
     private readonly IPluginRunner _runner;
     private CancellationTokenSource? _cts;
+    private Task _lastRun = Task.CompletedTask;
 
     public ChatCommandLoop(AltanixChatBridge bridge, IMissionEngine missions, Action<string> log, PluginImporter plugins, IPluginRunner runner)
     {
@@ -68,7 +70,7 @@ public sealed class ChatCommandLoop
                     await _missions.RollbackAsync(id, ct);
                     break;
                 case "/resume":
-                    _ = RunAndAnswerAsync(async () => { await _missions.ResumeAsync(id, ct); return _missions.Get(id); }, ct);
+                    _lastRun = RunAndAnswerAsync(_lastRun, async () => { await _missions.ResumeAsync(id, ct); return _missions.Get(id); }, ct);
                     break;
                 case "/plugins":
                     var loaded = _runner.LoadedPluginIds;
@@ -80,7 +82,7 @@ public sealed class ChatCommandLoop
                     await _bridge.PostAsync($"已重新加载插件，当前 {_runner.LoadedPluginIds.Count} 个", ct);
                     break;
                 default:
-                    _ = RunAndAnswerAsync(async () => await _missions.RunAsync(await _missions.CreateFromIntentAsync("chat", text, ct), ct), ct);
+                    _lastRun = RunAndAnswerAsync(_lastRun, async () => await _missions.RunAsync(await _missions.CreateFromIntentAsync("chat", text, ct), ct), ct);
                     break;
             }
         }
@@ -90,12 +92,15 @@ public sealed class ChatCommandLoop
         }
     }
 
-    private async Task RunAndAnswerAsync(Func<Task<Mission>> run, CancellationToken ct)
+    private async Task RunAndAnswerAsync(Task previous, Func<Task<Mission>> run, CancellationToken ct)
     {
         try
         {
+            await previous;
             var m = await run();
-            await _bridge.PostAsync($"任务 {m.Id} 结束: {m.State}", ct);
+            // As the window's launch answers: the last step's message on Completed, else the last log line.
+            var result = m.State == MissionState.Completed ? m.Steps.LastOrDefault()?.Message : m.Logs.LastOrDefault();
+            await _bridge.PostAsync($"任务 {m.Id} 结束: {m.State}" + (string.IsNullOrEmpty(result) ? "" : "\n" + result), ct);
         }
         catch (Exception ex)
         {

@@ -226,6 +226,7 @@ public sealed class MissionEngine : IMissionEngine
         if (mission.ReplanCount > mission.MaxReplan)
         {
             mission.State = MissionState.Escalated;
+            _leases.ReleaseAll(mission.Id);
             await EmitAsync(mission, $"多次失败已升级人工: {message}", ct);
             return;
         }
