@@ -88,12 +88,29 @@ public sealed class MissionEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task MissionAboveTheEffectiveLevel_WaitsForPrivilege()
+    public async Task MissionAboveTheEffectiveLevel_WaitsForPrivilege_AlsoForALaterOrCommentedDestructiveStatement()
     {
         var m = await RunAsync(Engine(PrivilegeLevel.P0), "/sql select 1");
+        var later = await RunAsync(Engine(PrivilegeLevel.P2), "/sql select 1; drop table notes");
+        var commented = await RunAsync(Engine(PrivilegeLevel.P2), "/sql -- tidy up\ndelete from notes");
 
         Assert.Equal(MissionState.WaitingPrivilege, m.State);
         Assert.Contains(_chat, l => l.Contains("[PRIVILEGE] need P2"));
+        Assert.Equal([MissionState.WaitingPrivilege, MissionState.WaitingPrivilege], new[] { later.State, commented.State });
+        Assert.Equal(2, _chat.Count(l => l.Contains("[PRIVILEGE] need P3")));
+    }
+
+    [Fact]
+    public async Task Memory_IsReadWhole_WhileAnotherMissionSavesIt()
+    {
+        var memory = new FileMemoryStore(_dir);
+        var record = new MemoryRecord { Fingerprint = "f", Summary = new string('x', 1_000_000) };
+        await memory.UpsertSuccessAsync(record, CancellationToken.None);
+
+        var saves = Task.Run(async () => { for (var i = 0; i < 100; i++) await memory.UpsertSuccessAsync(record, CancellationToken.None); });
+        while (!saves.IsCompleted)
+            Assert.NotNull(await memory.FindAsync("f", "", CancellationToken.None));
+        await saves;
     }
 
     [Fact]

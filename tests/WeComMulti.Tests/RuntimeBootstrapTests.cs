@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using WeComMulti.Runtime;
 using WeComMulti.Runtime.Models;
 using WeComMulti.Runtime.Services;
@@ -28,14 +29,16 @@ public sealed class RuntimeBootstrapTests : IAsyncDisposable
     private static async Task<Mission> RunAsync(RuntimeBootstrap runtime, string intent)
         => await runtime.Missions.RunAsync(await runtime.Missions.CreateFromIntentAsync("test", intent), CancellationToken.None);
 
-    private string PackSampleSum()
+    /// <summary>The manifest carries the entry's SHA-256, or the given value.</summary>
+    private string PackSampleSum(string? sha256 = null)
     {
-        var wcmp = Path.Combine(_dir, "sample-sum.wcmp");
+        var wcmp = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".wcmp");
+        sha256 ??= Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "SampleSum.dll"))));
         using var zip = ZipFile.Open(wcmp, ZipArchiveMode.Create);
         foreach (var file in new[] { "SampleSum.dll", "SampleSum.runtimeconfig.json" })
             zip.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, file), file);
         using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
-            w.Write("""{ "id": "sample-sum", "version": "1.0.0", "entry": "SampleSum.dll" }""");
+            w.Write($$"""{ "id": "sample-sum", "version": "1.0.0", "entry": "SampleSum.dll", "sha256": "{{sha256}}" }""");
         return wcmp;
     }
 
@@ -43,6 +46,7 @@ public sealed class RuntimeBootstrapTests : IAsyncDisposable
     public async Task PluginMission_RunsAnImportedWcmp_AndQuarantinesItOnAFault()
     {
         var runtime = Build(PrivilegeLevel.P2, new());
+        Assert.Equal("SHA256 校验失败", runtime.Plugins.ImportWcmp(PackSampleSum("00")).Message);
         Assert.True(runtime.Plugins.ImportWcmp(PackSampleSum()).Success);
         runtime.PluginRunner.Reload();
         Assert.Contains("sample-sum", runtime.PluginRunner.LoadedPluginIds);

@@ -73,7 +73,8 @@ public sealed class PluginImporter
 
             if (!string.IsNullOrWhiteSpace(man.Sha256))
             {
-                var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(wcmpPath)));
+                // The manifest travels inside the package, so its hash covers the entry file.
+                var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(tempDir, man.Entry))));
                 if (!hash.Equals(man.Sha256, StringComparison.OrdinalIgnoreCase))
                     return new PluginImportResult { Success = false, Message = "SHA256 校验失败" };
             }

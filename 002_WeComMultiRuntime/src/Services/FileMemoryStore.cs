@@ -17,9 +17,17 @@ public sealed class FileMemoryStore : IMemoryStore
 
     public async Task<MemoryRecord?> FindAsync(string fingerprint, string intentHash, CancellationToken ct)
     {
-        var list = await LoadAsync(ct);
-        return list.FirstOrDefault(x =>
-            x.Fingerprint == fingerprint || (!string.IsNullOrEmpty(intentHash) && x.IntentHash == intentHash));
+        await _lock.WaitAsync(ct);
+        try
+        {
+            var list = await LoadAsync(ct);
+            return list.FirstOrDefault(x =>
+                x.Fingerprint == fingerprint || (!string.IsNullOrEmpty(intentHash) && x.IntentHash == intentHash));
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     public async Task UpsertSuccessAsync(MemoryRecord record, CancellationToken ct)

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using WeComMulti.Runtime.Models;
 
 namespace WeComMulti.Runtime.Services;
@@ -36,8 +37,8 @@ public static class IntentPlanner
 
         if (TryParseSql(text, out var sql, out var dryRun))
         {
-            // Statements starting with drop, delete, truncate, alter or update need P3; anything
-            // else, including statements that only contain those words later, stays at P2.
+            // SQL with any statement starting with drop, delete, truncate, alter or update (comments
+            // aside) needs P3; anything else stays at P2.
             var level = LooksDestructive(sql) ? PrivilegeLevel.P3 : PrivilegeLevel.P2;
             mission.Steps =
             [
@@ -350,7 +351,9 @@ public static class IntentPlanner
 
     private static bool LooksDestructive(string sql)
     {
-        var s = sql.TrimStart();
+        var statements = Regex.Replace(sql, @"--[^\n]*|/\*.*?\*/", " ", RegexOptions.Singleline).Split(';');
+        if (statements.Length > 1) return statements.Any(LooksDestructive);
+        var s = statements[0].TrimStart();
         return s.StartsWith("drop", StringComparison.OrdinalIgnoreCase) ||
                s.StartsWith("delete", StringComparison.OrdinalIgnoreCase) ||
                s.StartsWith("truncate", StringComparison.OrdinalIgnoreCase) ||

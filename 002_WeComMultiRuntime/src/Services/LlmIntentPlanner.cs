@@ -39,10 +39,10 @@ public sealed class LlmIntentPlanner : IIntentPlanner
             var m = await CallLlmAsync(source, intent, ct);
             if (m.Steps.Count == 0)
                 return IntentPlanner.Build(source, intent);
-            m.RequiredLevel = m.Steps.Max(s => s.RequiredLevel);
+            m.RequiredLevel = m.Steps.Select(s => s.RequiredLevel).Append(m.RequiredLevel).Max();
             return m;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _log?.Invoke("LLM 规划失败，回退规则: " + ex.Message);
             return IntentPlanner.Build(source, intent);

@@ -69,7 +69,11 @@ public sealed class ProactiveLogWatcher : IAsyncDisposable
         int hits = 0;
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         fs.Seek(start, SeekOrigin.Begin);
-        using var r = new StreamReader(fs);
+        // Only whole lines are read; a line still being written waits for the next poll.
+        var buf = new byte[now - start];
+        fs.ReadExactly(buf);
+        var end = Array.LastIndexOf(buf, (byte)'\n') + 1;
+        using var r = new StreamReader(new MemoryStream(buf, 0, end));
         string? line;
         while ((line = r.ReadLine()) is not null)
         {
@@ -77,9 +81,9 @@ public sealed class ProactiveLogWatcher : IAsyncDisposable
             if (_opt.ErrorPatterns.Any(p => line.Contains(p, StringComparison.OrdinalIgnoreCase)))
             { hits++; if (samples.Count < 5) samples.Add(line.Length > 160 ? line[..160] : line); }
         }
-        // The next poll resumes at the end of what was read here, so each line is counted at most
-        // once.
-        _offsets[path] = fs.Position;
+        // The next poll resumes after the last whole line read here, so each line is counted at
+        // most once.
+        _offsets[path] = start + end;
         return hits;
     }
 }

@@ -15,7 +15,7 @@ public sealed class InMemoryCodeIndex : ICodeIndex
     {
         _files.Clear();
         foreach (var root in roots.Where(Directory.Exists))
-            foreach (var f in Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories))
+            foreach (var f in Directory.EnumerateFiles(root, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 ct.ThrowIfCancellationRequested();
                 var ext = Path.GetExtension(f).ToLowerInvariant();
@@ -101,8 +101,9 @@ public sealed class FileLeaseService : IFileLease
     public bool TryAcquire(string path, string missionId, out string? holder)
     {
         var p = Path.GetFullPath(path);
-        if (_map.TryGetValue(p, out var owner) && owner != missionId) { holder = owner; return false; }
-        _map[p] = missionId; holder = null; return true;
+        var owner = _map.GetOrAdd(p, missionId);
+        if (owner != missionId) { holder = owner; return false; }
+        holder = null; return true;
     }
     public void ReleaseAll(string missionId)
     {
@@ -112,12 +113,14 @@ public sealed class FileLeaseService : IFileLease
 
 public sealed class BudgetGuard : IBudgetGuard
 {
-    private int _used; private readonly int _dailyLimit;
+    private int _used; private readonly int _dailyLimit; private DateTime _day = DateTime.Today;
+    private readonly Lock _lock = new();
     public BudgetGuard(int dailyLimit = 200_000) => _dailyLimit = dailyLimit;
-    public bool TryConsumeTokens(int tokens, out string reason) {
+    public bool TryConsumeTokens(int tokens, out string reason) { lock (_lock) {
+        if (_day != DateTime.Today) { _day = DateTime.Today; _used = 0; }
         if (_used + tokens > _dailyLimit) { reason = $"Token 日预算不足 ({_used}/{_dailyLimit})，已降级规则模式"; return false; }
-        Interlocked.Add(ref _used, tokens); reason = "ok"; return true;
-    }
+        _used += tokens; reason = "ok"; return true;
+    } }
 }
 
 public sealed class RuntimeWatchdog : IRuntimeWatchdog
@@ -134,12 +137,14 @@ public sealed class ProactiveWatcher : IProactiveWatcher
     private readonly Func<Mission, CancellationToken, Task> _run;
     private readonly PrivilegeLevel _autoFixMin;
     private CancellationTokenSource? _cts;
+    private IDisposable? _subscription;
     public ProactiveWatcher(ITelemetryBus bus, Func<string, string, Mission> createMission, Func<Mission, CancellationToken, Task> runMission, PrivilegeLevel autoFixMinLevel = PrivilegeLevel.P2)
     { _bus = bus; _create = createMission; _run = runMission; _autoFixMin = autoFixMinLevel; }
     public Task StartAsync(CancellationToken ct)
     {
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        _bus.Subscribe("anomaly.", (type, data) =>
+        _subscription?.Dispose();
+        _subscription = _bus.Subscribe("anomaly.", (type, data) =>
         {
             var intent = data.TryGetValue("intent", out var v) ? v?.ToString() ?? type : type;
             var m = _create("watcher", $"auto:{intent}");
@@ -148,7 +153,7 @@ public sealed class ProactiveWatcher : IProactiveWatcher
         });
         return Task.CompletedTask;
     }
-    public Task StopAsync(CancellationToken ct) { _cts?.Cancel(); return Task.CompletedTask; }
+    public Task StopAsync(CancellationToken ct) { _cts?.Cancel(); _subscription?.Dispose(); return Task.CompletedTask; }
 }
 
 public sealed class TelemetryBus : ITelemetryBus

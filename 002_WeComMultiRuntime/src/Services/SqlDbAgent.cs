@@ -107,7 +107,8 @@ public sealed class SqlDbAgent : WeComMulti.Runtime.Abstractions.IDbAgent
         var conn = prov.Equals("mysql", StringComparison.OrdinalIgnoreCase)
             ? (DbConnection)new MySqlConnection(cs)
             : new SqliteConnection(cs);
-        await conn.OpenAsync(ct);
+        try { await conn.OpenAsync(ct); }
+        catch { await conn.DisposeAsync(); throw; }
         return conn;
     }
 }
