@@ -442,8 +442,8 @@ public partial class MainWindow : Window
             if (string.IsNullOrEmpty(exe))
                 return;
 
-            // The AI runtime is shut down before the elevated copy starts; a failure there does
-            // not stop the restart.
+            // The AI runtime is shut down before the elevated copy starts (and started again if
+            // that fails); a failure there does not stop the restart.
             try { await _ai.DisposeAsync(); } catch { }
 
             // The "runas" verb asks Windows for elevation. If the prompt is declined,
@@ -460,6 +460,7 @@ public partial class MainWindow : Window
         }
         catch
         {
+            StartAiRuntime();
             SetStatus("未能提权启动，请右键本程序选择「以管理员身份运行」。", true);
         }
     }

@@ -10,10 +10,12 @@ namespace WeComMulti.Tests;
 public sealed class AppTests
 {
     [Fact]
-    public async Task AiRuntimeHost_StartsInLocalMode_AtTheConfiguredLevel()
+    public async Task AiRuntimeHost_StartsInLocalMode_AtTheConfiguredLevel_AlsoAfterAStartWithTheChatBridge()
     {
         await using var host = new AiRuntimeHost();
         var log = new List<string>();
+        host.Start(new AppConfig { ChatBridgeEnabled = true, ChatApiBase = $"http://127.0.0.1:{TestSupport.FreePort()}", ChatSlug = "demo", ChatEmbedToken = "t" }, _ => { });
+        Assert.Contains("聊天桥已接", host.Status);
 
         host.Start(new AppConfig { PrivilegeLevel = "p2" }, log.Add);
 

@@ -25,8 +25,8 @@ public sealed class AiRuntimeHost : IAsyncDisposable
     public PluginImporter? Plugins { get; private set; }
 
     /// <summary>
-    /// Does nothing when the runtime is disabled. Otherwise it cancels the previous lifetime token
-    /// and builds a new runtime.
+    /// Does nothing when the runtime is disabled. Otherwise it stops what a previous start left
+    /// running (lifetime token, chat loop and bridge, log watchers) and builds a new runtime.
     /// </summary>
     public void Start(AppConfig config, Action<string> uiLog)
     {
@@ -37,6 +37,12 @@ public sealed class AiRuntimeHost : IAsyncDisposable
         }
 
         _lifetime?.Cancel();
+        _lifetime?.Dispose();
+        _chatLoop?.Stop();
+        _ = _altanix?.DisposeAsync().AsTask();
+        _altanix = null;
+        _ = Runtime?.Watcher.StopAsync();
+        _ = Runtime?.FileLogWatcher?.DisposeAsync().AsTask();
         _lifetime = new CancellationTokenSource();
         var ct = _lifetime.Token;
 
