@@ -39,7 +39,7 @@ public sealed class LlmIntentPlanner : IIntentPlanner
             var m = await CallLlmAsync(source, intent, ct);
             if (m.Steps.Count == 0)
                 return IntentPlanner.Build(source, intent);
-            m.RequiredLevel = m.Steps.Select(s => s.RequiredLevel).Append(m.RequiredLevel).Max();
+            m.RequiredLevel = m.Steps.Max(s => s.RequiredLevel);
             return m;
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)

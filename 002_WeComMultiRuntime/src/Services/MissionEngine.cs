@@ -115,7 +115,7 @@ public sealed class MissionEngine : IMissionEngine
             }
 
             mission.State = MissionState.Planned;
-            mission.RequiredLevel = mission.Steps.Select(s => s.RequiredLevel).Append(mission.RequiredLevel).Max();
+            mission.RequiredLevel = mission.Steps.Count == 0 ? PrivilegeLevel.P0 : mission.Steps.Max(s => s.RequiredLevel);
 
             if (!_gate.TryAuthorize(mission.RequiredLevel, "", out var denied))
             {
