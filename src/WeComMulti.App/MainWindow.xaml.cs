@@ -100,13 +100,13 @@ public partial class MainWindow : Window
         _lastEnv = report;
 
         EnvSummaryText.Text = report.Summary;
-        var sb = report.Items.Select(i =>
+        var lines = report.Items.Select(i =>
         {
             // A passed item gets ✓, a failed required item ✗, and a failed optional item !.
             var icon = i.Ok ? "✓" : i.Required ? "✗" : "!";
             return $"{icon} {i.Name}：{i.Message}";
         });
-        EnvDetailText.Text = string.Join(Environment.NewLine, sb);
+        EnvDetailText.Text = string.Join(Environment.NewLine, lines);
 
         EnvActionPanel.Children.Clear();
         // Only failed items that carry an ActionUrl get a button.
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
     {
         var panel = new StackPanel { Margin = new Thickness(16) };
         // Adds a label and a text box to the panel and returns the box for reading on save.
-        TextBox At(string label, string value)
+        TextBox AddLabeledBox(string label, string value)
         {
             panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 6, 0, 2), FontSize = 12 });
             var box = new TextBox { Text = value, Margin = new Thickness(0, 0, 0, 4) };
@@ -360,18 +360,18 @@ public partial class MainWindow : Window
         panel.Children.Add(enableLog);
         panel.Children.Add(autoFix);
         panel.Children.Add(allowShell);
-        var api = At("Chat API Base", _config.ChatApiBase);
-        var slug = At("Chat Slug", _config.ChatSlug);
-        var token = At("Chat Embed Token", _config.ChatEmbedToken);
-        var visitor = At("Owner Visitor Id", _config.ChatOwnerVisitorId);
-        var roots = At("源码白名单（分号分隔）", string.Join(';', _config.AiSourceRoots));
-        var llmEp = At("LLM Endpoint", _config.LlmEndpoint);
-        var llmKey = At("LLM ApiKey（或环境变量 WECOM_AI_LLM_KEY）", _config.LlmApiKey);
-        var llmModel = At("LLM Model", _config.LlmModel);
-        var logs = At("日志路径（分号分隔）", string.Join(';', _config.LogWatchPaths));
-        var dbCs = At("DB ConnectionString（优先；可留空用环境变量）", _config.DbConnectionString ?? "");
-        var dbEnv = At("DB 环境变量名", _config.DbConnectionEnv);
-        var dbProv = At("DB Provider（auto|sqlite|mysql）", _config.DbProvider);
+        var api = AddLabeledBox("Chat API Base", _config.ChatApiBase);
+        var slug = AddLabeledBox("Chat Slug", _config.ChatSlug);
+        var token = AddLabeledBox("Chat Embed Token", _config.ChatEmbedToken);
+        var visitor = AddLabeledBox("Owner Visitor Id", _config.ChatOwnerVisitorId);
+        var roots = AddLabeledBox("源码白名单（分号分隔）", string.Join(';', _config.AiSourceRoots));
+        var llmEp = AddLabeledBox("LLM Endpoint", _config.LlmEndpoint);
+        var llmKey = AddLabeledBox("LLM ApiKey（或环境变量 WECOM_AI_LLM_KEY）", _config.LlmApiKey);
+        var llmModel = AddLabeledBox("LLM Model", _config.LlmModel);
+        var logs = AddLabeledBox("日志路径（分号分隔）", string.Join(';', _config.LogWatchPaths));
+        var dbCs = AddLabeledBox("DB ConnectionString（优先；可留空用环境变量）", _config.DbConnectionString ?? "");
+        var dbEnv = AddLabeledBox("DB 环境变量名", _config.DbConnectionEnv);
+        var dbProv = AddLabeledBox("DB Provider（auto|sqlite|mysql）", _config.DbProvider);
         var dlg = new Window { Title = "AI 设置", Owner = this, Width = 520, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         dlg.Content = new DockPanel();
 

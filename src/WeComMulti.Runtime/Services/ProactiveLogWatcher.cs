@@ -58,19 +58,19 @@ public sealed class ProactiveLogWatcher : IAsyncDisposable
     private int ReadNewErrors(string path, List<string> samples)
     {
         if (!File.Exists(path)) return 0;
-        var now = new FileInfo(path).Length;
+        var length = new FileInfo(path).Length;
         // The first sight of a file only records its current length, so lines already present when
         // watching starts are never counted.
-        if (!_offsets.TryGetValue(path, out var start)) { _offsets[path] = now; return 0; }
+        if (!_offsets.TryGetValue(path, out var start)) { _offsets[path] = length; return 0; }
         // A length below the saved offset is taken as a rotated or truncated file, so reading
         // restarts from the beginning.
-        if (now < start) start = 0;             // 轮转
-        if (now == start) return 0;
+        if (length < start) start = 0;          // 轮转
+        if (length == start) return 0;
         int hits = 0;
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         fs.Seek(start, SeekOrigin.Begin);
         // Only whole lines are read; a line still being written waits for the next poll.
-        var buf = new byte[now - start];
+        var buf = new byte[length - start];
         fs.ReadExactly(buf);
         var end = Array.LastIndexOf(buf, (byte)'\n') + 1;
         using var r = new StreamReader(new MemoryStream(buf, 0, end));
