@@ -373,11 +373,11 @@ public partial class MainWindow : Window
         var dbEnv = AddLabeledBox("DB 环境变量名", _config.DbConnectionEnv);
         var dbProv = AddLabeledBox("DB Provider（auto|sqlite|mysql）", _config.DbProvider);
         var dlg = new Window { Title = "AI 设置", Owner = this, Width = 520, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        dlg.Content = new DockPanel();
+        var root = new DockPanel();
+        dlg.Content = root;
 
         var save = new Button { Content = "保存并重启 AI", Margin = new Thickness(16), Height = 36, Style = (Style)FindResource("PrimaryButton") };
         DockPanel.SetDock(save, Dock.Bottom);
-        var root = (DockPanel)dlg.Content;
         root.Children.Add(save);
         root.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         // Order matters: all fields go into _config and are saved first, then the old runtime is

@@ -68,7 +68,7 @@ public static class NativeMethods
             var status = NtQuerySystemInformation(SystemExtendedHandleInformation, table, size, out var needed);
             if (status == 0)
             {
-                count = (long)Marshal.ReadIntPtr(table);
+                count = Marshal.ReadIntPtr(table);
                 return table;
             }
             Marshal.FreeHGlobal(table);

@@ -284,14 +284,12 @@ public sealed class MissionEngine : IMissionEngine
                 var content = step.Inputs.GetValueOrDefault("content") ?? "";
                 if (File.Exists(path))
                     step.BackupId = await _backup.CreateBackupAsync([path], ct);
-                var edit = await _site.EditFileAsync(path, content, ct);
-                return edit;
+                return await _site.EditFileAsync(path, content, ct);
 
             case StepAction.ExecSql:
                 var sql = step.Inputs.GetValueOrDefault("sql") ?? "";
                 var dry = step.Inputs.GetValueOrDefault("dryRun") == "1";
-                var sqlResult = await _db.ExecSqlAsync(sql, dry, ct);
-                return sqlResult;
+                return await _db.ExecSqlAsync(sql, dry, ct);
 
             case StepAction.Shell:
                 return await RunShellStepAsync(step, ct);
