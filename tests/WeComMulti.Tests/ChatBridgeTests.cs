@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using WeComMulti.Runtime;
 using WeComMulti.Runtime.Chat;
-using WeComMulti.Runtime.Models;
 using WeComMulti.Runtime.Services;
 using WeComMulti.Stubs;
 

@@ -1,4 +1,3 @@
-using WeComMulti.Runtime;
 using WeComMulti.Runtime.Models;
 
 namespace WeComMulti.Runtime.Services;

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using WeComMulti.Runtime.Abstractions;
 using WeComMulti.Runtime.Models;
 

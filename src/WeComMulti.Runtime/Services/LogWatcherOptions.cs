@@ -1,6 +1,3 @@
-using WeComMulti.Runtime.Abstractions;
-using WeComMulti.Runtime.Models;
-
 namespace WeComMulti.Runtime.Services;
 
 public sealed class LogWatcherOptions

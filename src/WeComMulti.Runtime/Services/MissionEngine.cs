@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using WeComMulti.Runtime.Abstractions;

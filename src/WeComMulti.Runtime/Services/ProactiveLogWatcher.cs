@@ -1,4 +1,3 @@
-using System.Linq;
 using WeComMulti.Runtime.Abstractions;
 
 namespace WeComMulti.Runtime.Services;

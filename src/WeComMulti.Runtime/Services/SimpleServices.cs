@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
 using WeComMulti.Runtime.Abstractions;
 using WeComMulti.Runtime.Models;
-using WeComMulti.Runtime.Plugins;
 
 namespace WeComMulti.Runtime.Services;
 

@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using WeComMulti.Runtime.Abstractions;
-using WeComMulti.Runtime.Models;
-using WeComMulti.Runtime.Tools;
-
 namespace WeComMulti.Runtime.Services;
 
 /// <summary>数据智能 Agent 配置。Provider: auto / mysql / sqlite。</summary>
